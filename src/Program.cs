@@ -46,7 +46,7 @@ static class Program
             string rom = builder.RememberedRom();
             string sha;
             if (rom != null && builder.Cartridge.Verify(rom, out sha) == null && builder.IsCurrent(sha))
-                return builder.Launch(silent: true);
+                return builder.Launch(wait: true);
             hint = Localization.Translate("The ROM used before was moved or changed. Select it again (the game is not rebuilt if it is the same ROM).", "A ROM usada antes foi movida ou alterada. Selecione-a de novo (o jogo não é recompilado se for a mesma ROM).");
         }
         else if (File.Exists(builder.GameExe))

@@ -129,7 +129,8 @@ public class JobTests
         };
         foreach (var s in steps)
         {
-            File.WriteAllText(kit, json.Replace(s[0], s[1]));
+            File.WriteAllText(kit, json);
+            Edit(kit, s[0], s[1]);
             var r = Finish(Start("mono", "--prepare --rom " + Q(Rom) + " --data " + Q(Dir()), app));
             Assert.Equal(1, r.Item1);
             Assert.Contains(s[2], r.Item2);

@@ -311,8 +311,10 @@ class Builder
         psi.UseShellExecute = false;
         Process p = Process.Start(psi);
         // Without waiting, 0 is returned as soon as the process starts.
-        if (!wait) return 0;
+        if (!wait) { p.Dispose(); return 0; }
         p.WaitForExit();
-        return p.ExitCode;
+        int code = p.ExitCode;
+        p.Dispose();
+        return code;
     }
 }

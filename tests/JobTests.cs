@@ -70,7 +70,8 @@ public class JobTests
         return r.Item2.Split('\n')[0].Trim();
     }
 
-    // Layout at 96 DPI (Xvfb): "Open data folder" at (190, 192), Close/Cancel at (404, 184).
+    // Layout at 96 DPI (Xvfb): "Open data folder" starts at (190, 192), Close/Cancel at (404, 184);
+    // the clicks land inside them.
     static void Click(string win, int x, int y) { Finish(Start("xdotool", "mousemove --window " + win + " " + x + " " + y + " click 1")); }
     const int OpenX = 230, CloseX = 454, ButtonY = 200;
 

@@ -8,6 +8,7 @@ unsigned long rom_sum(void);
 
 int main(void)
 {
-    printf("game: %s [%s] checksum %lu\n", rom_title, rom_serial, rom_sum());
-    return (int)(rom_sum() & 0x7F);
+    unsigned long sum = rom_sum();
+    printf("game: %s [%s] checksum %lu\n", rom_title, rom_serial, sum);
+    return (int)(sum & 0x7F);
 }

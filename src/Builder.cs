@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Collections;
 using System.Collections.Generic;
@@ -86,8 +87,8 @@ class Builder
     // The toolchain writes plain 8-bit (ANSI) strings, so a path with accented letters
     // breaks it.  Windows always has an accent-free 8.3 short name for an existing path,
     // which works everywhere; 8.3 generation is per volume and can be switched off.
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    static extern int GetShortPathName(string longPath, System.Text.StringBuilder shortPath, int bufSize);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    static extern int GetShortPathName(string longPath, StringBuilder shortPath, int bufSize);
 
     static string Safe(string p)
     {
@@ -96,7 +97,7 @@ class Builder
         if (p.All(c => c < 128)) return p.Replace('\\', '/');
         // The path may not exist yet (it is created as the build runs).  Resolve its longest
         // existing ancestor to the accent-free 8.3 name and add the rest back unchanged.
-        var buf = new System.Text.StringBuilder(1024);
+        var buf = new StringBuilder(1024);
         string head = p, tail = "";
         while (!Directory.Exists(head) && !File.Exists(head))
         {

@@ -129,7 +129,7 @@ class SetupForm : Form
             // the UI thread.
             this.BeginInvoke(new Action(delegate
             {
-                bar.Value = Math.Max(0, Math.Min(1000, (int)(p * 1000)));
+                bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(p * bar.Maximum)));
                 status.Text = t;
             }));
         };

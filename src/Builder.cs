@@ -259,7 +259,7 @@ class Builder
             string p = (string)o["path"];
             // Generated objects come from this build, the rest from the kit's build folder.
             string resolved = (bool)o["generated"] ? objFor[p] : Path.Combine(build, p);
-            rsp.Append(Quote(Safe(resolved).Replace('\\', '/'))).Append('\n');
+            rsp.Append(Quote(Safe(resolved))).Append('\n');
         }
         foreach (string l in Strings(link["libraries"])) rsp.Append(Quote(Sub(l, vars))).Append('\n');
         string rspPath = Path.Combine(WorkDir, "link.rsp");
